@@ -107,7 +107,7 @@ namespace Tests
 			datenbank.verbindenSQLServer("sqlserver.example", "sa", "geheim");
 			Assert.True(datenbank.pruefenSQLServerVerbunden());
 
-			PruefenAbfrage(datenbank.ausfuehrenAbfrage);
+			PruefenAbfrage((statement, timeout) => datenbank.ausfuehrenAbfrage(statement, timeout));
 			Assert.Equal(2, datenbank.ausfuehrenAenderung("UPDATE Artikel SET Webshop = 0 WHERE EAN = '4000000000055'", 0));
 
 			datenbank.trennenSQLServer();
@@ -157,6 +157,7 @@ namespace Tests
 			string ausgabe = Ausfuehren("Import.xlsx", out export);
 
 			Assert.Contains("3/4\tDatensatz wurde gefiltert", ausgabe);
+			// Die Artikelnummer 10'004 geht als Parameter an den Server, nicht in den SQL-Text.
 			Assert.Contains("4/4\tArtikel nicht angelegt", ausgabe);
 			Assert.Equal(3, export.Length);
 			Assert.StartsWith("ID;EAN 13;Aktiv (0/1);Name;", export[0]);
@@ -177,11 +178,18 @@ namespace Tests
 		[Fact]
 		public void DoppelteEanBrichtAbOhneExport()
 		{
+			WebshopExportAlk.Datenbank datenbank = new WebshopExportAlk.Datenbank();
+			datenbank.verbindenSQLServer("sqlserver.example", "sa", "geheim");
+			datenbank.ausfuehrenAenderung("UPDATE Artikel SET Webshop = 0", 0);
+
 			string[] export;
 			string ausgabe = Ausfuehren("Fehler.xlsx", out export);
 
 			Assert.Contains("Unbekannter Datensatz entdeckt: 4000000000055", ausgabe);
 			Assert.Null(export);
+			// Ohne Exportdatei bleibt kein Artikel als exportiert markiert.
+			Assert.Empty(datenbank.ausfuehrenAbfrage("SELECT Artikelnummer FROM Artikel WHERE Webshop = 1", 0));
+			datenbank.trennenSQLServer();
 		}
 
 		private static string Ausfuehren(string importDatei, out string[] export)

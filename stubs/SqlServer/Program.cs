@@ -1,6 +1,8 @@
 // Stand-in für Microsoft SQL Server: hier läuft kein SQL Server.
-// Ein kleiner TDS-Dienst auf 127.0.0.1:1433, der jede SQL-Anweisung in einer SQLite-Datenbank im Speicher
-// (Microsoft.Data.Sqlite) ausführt und Zeilen, Anzahl geänderter Zeilen oder den Fehlertext zurückgibt.
+// Ein kleiner TDS-Dienst auf 127.0.0.1:1433, der jede SQL-Anweisung (auch mit Parametern über sp_executesql)
+// in einer SQLite-Datenbank im Speicher (Microsoft.Data.Sqlite) ausführt und Zeilen, Anzahl geänderter Zeilen
+// oder den Fehlertext zurückgibt. Jede Verbindung hat ihre eigene SQLite-Verbindung zu dieser Datenbank: eine offene
+// Transaktion endet mit ihr, wie bei SQL Server.
 // Jede Anmeldung gilt. Start: dotnet SqlServer.dll schema.sql [daten.sql ...]
 using System.Globalization;
 using System.Net;
@@ -8,7 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
-SqliteConnection datenbank = new SqliteConnection("Data Source=:memory:");
+SqliteConnection datenbank = new SqliteConnection("Data Source=WebshopExportAlk;Mode=Memory;Cache=Shared;Pooling=False");
 datenbank.Open();
 foreach (string datei in args)
 {
@@ -28,6 +30,8 @@ while (true)
 
 void Bedienen(NetworkStream verbindung)
 {
+	using SqliteConnection sitzung = new SqliteConnection(datenbank.ConnectionString);
+	sitzung.Open();
 	try
 	{
 		while (true)
@@ -42,7 +46,8 @@ void Bedienen(NetworkStream verbindung)
 			}
 			else if (typ == 0x10)
 			{
-				// LOGIN7: LOGINACK mit TDS 7.4, dann DONE
+				// LOGIN7: ENVCHANGE mit der Kollation (der Client braucht sie für Parameter), LOGINACK mit TDS 7.4, dann DONE
+				schreiber.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
 				byte[] name = Encoding.Unicode.GetBytes("SqlServer");
 				schreiber.Write((byte)0xAD);
 				schreiber.Write((ushort)(10 + name.Length));
@@ -55,7 +60,25 @@ void Bedienen(NetworkStream verbindung)
 			{
 				// SQL-Batch: ALL_HEADERS (die ersten 4 Bytes sind seine Länge), dann der Text in UTF-16
 				int kopfLaenge = BitConverter.ToInt32(daten, 0);
-				Ausfuehren(schreiber, Encoding.Unicode.GetString(daten, kopfLaenge, daten.Length - kopfLaenge));
+				Ausfuehren(sitzung, schreiber, Encoding.Unicode.GetString(daten, kopfLaenge, daten.Length - kopfLaenge), new (string, string)[0]);
+			}
+			else if (typ == 0x03)
+			{
+				// RPC sp_executesql: ALL_HEADERS, Prozedur (0xFFFF und Nummer oder Name), Optionen, dann je Parameter
+				// Name, Status, Typ NVARCHAR (0xE7) mit Höchstlänge und Kollation, Länge in Bytes und Text.
+				// Der erste ist die Anweisung, der zweite deklariert die übrigen, die Werte.
+				BinaryReader leser = new BinaryReader(new MemoryStream(daten));
+				leser.ReadBytes(leser.ReadInt32() - 4);
+				ushort prozedur = leser.ReadUInt16();
+				leser.ReadBytes(prozedur == 0xFFFF ? 4 : prozedur * 2 + 2);
+				List<(string, string)> parameter = new List<(string, string)>();
+				while (leser.BaseStream.Position < daten.Length)
+				{
+					string name = Encoding.Unicode.GetString(leser.ReadBytes(leser.ReadByte() * 2));
+					leser.ReadBytes(9);
+					parameter.Add((name, Encoding.Unicode.GetString(leser.ReadBytes(leser.ReadUInt16()))));
+				}
+				Ausfuehren(sitzung, schreiber, parameter[0].Item2, parameter.Skip(2));
 			}
 			Senden(verbindung, antwort.ToArray());
 		}
@@ -66,7 +89,7 @@ void Bedienen(NetworkStream verbindung)
 	}
 }
 
-void Ausfuehren(BinaryWriter schreiber, string sql)
+void Ausfuehren(SqliteConnection sitzung, BinaryWriter schreiber, string sql, IEnumerable<(string, string)> parameter)
 {
 	int anzahlGeaendert;
 	string[] namen;
@@ -75,8 +98,12 @@ void Ausfuehren(BinaryWriter schreiber, string sql)
 	{
 		try
 		{
-			SqliteCommand befehl = datenbank.CreateCommand();
+			SqliteCommand befehl = sitzung.CreateCommand();
 			befehl.CommandText = sql;
+			foreach ((string name, string wert) in parameter)
+			{
+				befehl.Parameters.AddWithValue(name, wert);
+			}
 			using SqliteDataReader leser = befehl.ExecuteReader();
 			namen = new string[leser.FieldCount];
 			for (int i = 0; i < namen.Length; i++)

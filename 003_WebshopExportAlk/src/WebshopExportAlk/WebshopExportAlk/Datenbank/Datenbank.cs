@@ -11,10 +11,11 @@ namespace WebshopExportAlk
 		private SqlDataReader sqlDataReader;
 
 		/// <nodoc/>
-		public ArrayList ausfuehrenAbfrage(string statement, int timeout)
+		public ArrayList ausfuehrenAbfrage(string statement, int timeout, params SqlParameter[] parameter)
 		{
 			SqlCommand sqlCmd = new SqlCommand(statement, verbindungDatenbank);
 			sqlCmd.CommandTimeout = timeout;
+			sqlCmd.Parameters.AddRange(parameter);
 			sqlDataReader = sqlCmd.ExecuteReader();
 
 			ArrayList rows = new ArrayList();

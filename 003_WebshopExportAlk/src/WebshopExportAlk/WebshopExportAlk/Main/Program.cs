@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -152,6 +153,8 @@ namespace WebshopExportAlk
 
 				Console.Write("Verbindung zum Server wird hergestellt...");
 				dbVerbindung.verbindenSQLServer(datenbank, benutzername, passwort);
+				// Die Webshop-Flags gelten erst, wenn die Exportdatei geschrieben ist.
+				dbVerbindung.ausfuehrenAenderung("BEGIN TRANSACTION", 0);
 				Console.WriteLine("\tErledigt\r\n");
 
 				for (int i = 0; i < daten.GetLength(0); i++)
@@ -176,9 +179,9 @@ namespace WebshopExportAlk
 						}
 						// -----------------------------------
 
-						string sql = Resources.AbfrageArtikelDaten.Replace("%", Convert.ToString(daten[i, 0]));
+						string sql = Resources.AbfrageArtikelDaten;
 
-						System.Collections.ArrayList rows = dbVerbindung.ausfuehrenAbfrage(sql, 0);
+						System.Collections.ArrayList rows = dbVerbindung.ausfuehrenAbfrage(sql, 0, new SqlParameter("@Artikelnummer", Convert.ToString(daten[i, 0])));
 						if (rows.Count == 0)
 						{
 							Console.ForegroundColor = ConsoleColor.Yellow;
@@ -421,17 +424,25 @@ namespace WebshopExportAlk
 					Console.WriteLine();
 				}
 
-				Console.Write("\r\nDB Verbindung wird getrennt...");
-				dbVerbindung.trennenSQLServer();
+				Console.Write("\r\nDatei wird gespeichert...");
+				File.WriteAllText(ausgabePfad, alleZeilenCSV, Encoding.UTF8);
 				Console.WriteLine("\t\t\tErledigt");
 
-				Console.Write("Datei wird gespeichert...");
-				File.WriteAllText(ausgabePfad, alleZeilenCSV, Encoding.UTF8);
+				Console.Write("DB Verbindung wird getrennt...");
+				dbVerbindung.ausfuehrenAenderung("COMMIT TRANSACTION", 0);
+				dbVerbindung.trennenSQLServer();
 				Console.WriteLine("\t\t\tErledigt");
 
 			}
 			catch (Exception e)
 			{
+				try
+				{
+					dbVerbindung.ausfuehrenAenderung("ROLLBACK TRANSACTION", 0);
+				}
+				catch
+				{ }
+
 				try
 				{
 					dbVerbindung.trennenSQLServer();
