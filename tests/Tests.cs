@@ -22,7 +22,7 @@ namespace Tests
 			// Der Stand-in liegt in derselben Konfiguration (Debug/Release) wie diese Tests.
 			string konfiguration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
 			string programm = Path.Combine(Wurzel, "stubs", "SqlServer", "bin", konfiguration, "net10.0", "SqlServer.dll");
-			string schema = Path.Combine(Wurzel, "003_WebshopExportAlk", "src", "WebshopExportAlk", "WebshopExportAlk", "Datenbank", "schema.sql");
+			string schema = Path.Combine(Wurzel, "WebshopExportAlk", "Datenbank", "schema.sql");
 			string daten = Path.Combine(Wurzel, "tests", "artikel.sql");
 			dienst = Process.Start(new ProcessStartInfo("dotnet", "\"" + programm + "\" \"" + schema + "\" \"" + daten + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
 			// Die erste Zeile kommt, sobald der Dienst lauscht.
