@@ -13,7 +13,7 @@ namespace WebshopExport
 				daten = new object[verwendeteFelder.Rows.Count - 6, verwendeteFelder.Columns.Count];
 				for (int zeile = 0; zeile < verwendeteFelder.Rows.Count - 6; zeile++) {
 					for (int spalte = 0; spalte < verwendeteFelder.Columns.Count; spalte++) {
-						daten[zeile, spalte] = ((Microsoft.Office.Interop.Excel.Range)verwendeteFelder.Cells[(object)(zeile + 7), (object)(spalte + 1)]).Value2;
+						daten[zeile, spalte] = ((Microsoft.Office.Interop.Excel.Range)verwendeteFelder.Cells[zeile + 7, spalte + 1]).Value2;
 					}
 				}
 				((Microsoft.Office.Interop.Excel._Workbook)excelDatei).Close(true, null, null);
