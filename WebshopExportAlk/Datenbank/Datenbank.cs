@@ -39,11 +39,10 @@ namespace WebshopExportAlk
 		/// <nodoc/>
 		public int ausfuehrenAenderung(string statement, int timeout)
 		{
-			SqlCommand sqlCmd = new SqlCommand(statement, verbindungDatenbank); ;
+			SqlCommand sqlCmd = new SqlCommand(statement, verbindungDatenbank);
 			sqlCmd.CommandTimeout = timeout;
 
-			int affectedRows = sqlCmd.ExecuteNonQuery();
-			return affectedRows;
+			return sqlCmd.ExecuteNonQuery();
 		}
 
 		/// <nodoc/>

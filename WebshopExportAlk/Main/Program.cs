@@ -179,9 +179,7 @@ namespace WebshopExportAlk
 						}
 						// -----------------------------------
 
-						string sql = Resources.AbfrageArtikelDaten;
-
-						System.Collections.ArrayList rows = dbVerbindung.ausfuehrenAbfrage(sql, 0, new SqlParameter("@Artikelnummer", Convert.ToString(daten[i, 0])));
+						System.Collections.ArrayList rows = dbVerbindung.ausfuehrenAbfrage(Resources.AbfrageArtikelDaten, 0, new SqlParameter("@Artikelnummer", Convert.ToString(daten[i, 0])));
 						if (rows.Count == 0)
 						{
 							Console.ForegroundColor = ConsoleColor.Yellow;
