@@ -194,7 +194,7 @@ namespace WebshopExportAlk
 						// ---------------------------------------------
 						//				Grundpreis-Berechnung
 						// ---------------------------------------------
-						string masseingeheit = Convert.ToString(daten[i, 12]).Replace(';', ',').Replace("\n", " ");
+						string einheit = Convert.ToString(daten[i, 12]).Replace(';', ',').Replace("\n", " ");
 						double inhalt = 0;
 						if (!String.IsNullOrEmpty(Convert.ToString(daten[i, 11])))
 						{
@@ -202,7 +202,7 @@ namespace WebshopExportAlk
 						}
 						string grundpreisBasis = null;
 
-						switch (masseingeheit)
+						switch (einheit)
 						{
 							case "L":
 								if (Convert.ToString(((System.Collections.ArrayList)rows[0])[1]).CompareTo("1") == 0)
