@@ -10,18 +10,18 @@ namespace WebshopExport {
 			SqlCommand sqlBefehl = new SqlCommand(statement, this.verbindungDatenbank);
 			sqlBefehl.CommandTimeout = timeout;
 			this.sqlDataReader = sqlBefehl.ExecuteReader();
-			ArrayList datenProduktPreise = new ArrayList();
+			ArrayList zeilen = new ArrayList();
 			while (this.sqlDataReader.Read()) {
 				ArrayList daten = new ArrayList();
 				for (int i = 0; (i < this.sqlDataReader.FieldCount); i = (i + 1)) {
 					daten.Add(this.sqlDataReader.GetValue(i));
 				}
 				if ((daten.Count != 0)) {
-					datenProduktPreise.Add(daten);
+					zeilen.Add(daten);
 				}
 			}
 			this.sqlDataReader.Close();
-			return datenProduktPreise;
+			return zeilen;
 		}
 		
 		public void verbindenSQLServer(string sqlServer, string benutzername, string passwort) {
