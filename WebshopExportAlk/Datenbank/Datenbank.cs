@@ -21,15 +21,15 @@ namespace WebshopExportAlk
 			ArrayList rows = new ArrayList();
 			while (sqlDataReader.Read())
 			{
-				ArrayList field = new ArrayList();
+				ArrayList row = new ArrayList();
 				for (int i = 0; i < sqlDataReader.FieldCount; i++)
 				{
-					field.Add(sqlDataReader.GetValue(i));
+					row.Add(sqlDataReader.GetValue(i));
 				}
 
-				if (field.Count != 0)
+				if (row.Count != 0)
 				{
-					rows.Add(field);
+					rows.Add(row);
 				}
 			}
 			sqlDataReader.Close();
